@@ -19,7 +19,8 @@ namespace JalvaNor
     /// </summary>
     internal static class LicenseManager
     {
-        private const string API_BASE = "https://tools.example/arcprotools/api.php";
+        private static string API_BASE =>
+            Environment.GetEnvironmentVariable("JALVANOR_LICENSE_API") ?? "https://tools.example/arcprotools/api.php";
         private const int TRIAL_DAYS = 21;
         private const int GRACE_DAYS = 5;
 
