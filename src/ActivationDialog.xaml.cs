@@ -43,13 +43,11 @@ namespace JalvaNor
                     var expiryIso = LicenseManager.LicenseExpiresAt();
                     if (expiryIso != null)
                     {
-                        var e = DateTime.Parse(expiryIso);
-                        exp = e.ToString("MMM d, yyyy");
+                        exp = DateTime.Parse(expiryIso).ToString("MMM d, yyyy");
                     }
                     else
                     {
-                        var e = DateTime.Now.AddDays(days);
-                        exp = e.ToString("MMM d, yyyy");
+                        exp = DateTime.Now.AddDays(days).ToString("MMM d, yyyy");
                     }
 
                     LblExpiry.Text       = "Trial expires: " + exp;
